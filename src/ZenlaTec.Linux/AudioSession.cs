@@ -94,7 +94,7 @@ public sealed class AudioSession : IAsyncDisposable {
         if(!settings.PowerSounds)_mixer.CancelPowerCue();
         _mixer.SetProcessing(settings.Processing);
         _mixer.SetCues(settings.Cues);
-        if(devices)await RestartDevicesAsync();
+        if(devices||!_healthy)await RestartDevicesAsync();
         Changed?.Invoke(Snapshot());
     }
     async Task PollInputAsync(){try{using var timer=new PeriodicTimer(TimeSpan.FromMilliseconds(10));long nextMeter=0;

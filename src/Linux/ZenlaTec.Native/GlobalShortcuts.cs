@@ -17,7 +17,7 @@ public interface IPortalSession : IDBusObject {
 public interface IShortcutPortal : IDBusObject {
     Task<ObjectPath> CreateSessionAsync(IDictionary<string, object> options);
     Task<ObjectPath> BindShortcutsAsync(ObjectPath session, (string, IDictionary<string, object>)[] shortcuts, string parent, IDictionary<string, object> options);
-    Task<IDisposable> WatchActivatedAsync(Action<(ObjectPath, string, ulong, IDictionary<string, object> )> handler, Action<Exception> onError);
-    Task<IDisposable> WatchDeactivatedAsync(Action<(ObjectPath, string, ulong, IDictionary<string, object> )> handler, Action<Exception> onError);
+    Task<IDisposable> WatchActivatedAsync(Action<(ObjectPath session_handle, string shortcut_id, ulong timestamp, IDictionary<string, object> options)> handler, Action<Exception> onError);
+    Task<IDisposable> WatchDeactivatedAsync(Action<(ObjectPath session_handle, string shortcut_id, ulong timestamp, IDictionary<string, object> options)> handler, Action<Exception> onError);
 }
 }

@@ -15,4 +15,10 @@ public sealed record AudioSettings(
     RadioControl[]? Controls = null,
     bool PrimaryPttEnabled = true,
     bool PowerSounds = true,
-    int InputVolumePercent = 100);
+    int InputVolumePercent = 100)
+{
+    /// <summary>The keyboard bindings the desktop's shortcuts serve: push-to-talk when enabled, then the radio controls.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public RadioControl[] RadioControls =>
+        (PrimaryPttEnabled ? [new RadioControl(Guid.Empty, "push-to-talk", Binding ?? new())] : Array.Empty<RadioControl>())
+        .Concat(Controls ?? []).Where(c => c.Binding.DeviceId is null && c.Binding.Joystick is null).ToArray();
+}

@@ -1,0 +1,110 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using ZenlaTec.Core;
+
+namespace ZenlaTec.Native.Tests;
+
+/// <summary>The engine as the front end runs it: `ZenlaTec.Native --stdio`, JSON lines both ways, SDL's disk audio driver.</summary>
+sealed class Engine : IDisposable
+{
+    public static readonly string Program = Path.Combine(AppContext.BaseDirectory, "ZenlaTec.Native");
+    readonly Process _process;
+    readonly BlockingCollection<JsonObject> _results = new();
+    public readonly ConcurrentQueue<JsonObject> Events = new();
+    public readonly string Folder = Directory.CreateTempSubdirectory("sr7-").FullName;
+    public string Speaker => Path.Combine(Folder, "speaker.raw");
+    public JsonObject Ready { get; }
+
+    public Engine(float[]? microphone = null, Dictionary<string, string>? environment = null, string? runtime = null)
+    {
+        var start = new ProcessStartInfo(Program, "--stdio") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment.Remove("DISPLAY");
+        start.Environment.Remove("WAYLAND_DISPLAY");
+        start.Environment["SDL_AUDIO_DRIVER"] = "disk";
+        start.Environment["SDL_AUDIO_DISK_INPUT_FILE"] = Microphone(Folder, microphone ?? new float[44100 * 20]);
+        start.Environment["SDL_AUDIO_DISK_OUTPUT_FILE"] = Speaker;
+        start.Environment["XDG_RUNTIME_DIR"] = runtime ?? Directory.CreateDirectory(Path.Combine(Folder, "xdg"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute).FullName;
+        foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
+        _process = Process.Start(start)!;
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginErrorReadLine();
+        _ = Task.Run(() =>
+        {
+            while (_process.StandardOutput.ReadLine() is { } line)
+            {
+                var message = JsonNode.Parse(line)!.AsObject();
+                if ((string?)message["type"] is "result" or "ready") _results.Add(message);
+                else Events.Enqueue(message);
+            }
+            _results.CompleteAdding();
+        });
+        Ready = Next();
+    }
+
+    JsonObject Next() => _results.TryTake(out var result, TimeSpan.FromSeconds(30)) ? result : throw new TimeoutException("The engine did not answer.");
+
+    /// <summary>Sends one command line and returns its result.</summary>
+    public JsonObject Send(string kind, object? fields = null)
+    {
+        var command = fields is null ? new JsonObject() : JsonSerializer.SerializeToNode(fields, VoiceProtocol.Json)!.AsObject();
+        var id = Guid.NewGuid().ToString();
+        (command["kind"], command["requestId"]) = (kind, id);
+        return Line(command.ToJsonString(), id);
+    }
+
+    public JsonObject Line(string line, string? id = null)
+    {
+        _process.StandardInput.WriteLine(line);
+        _process.StandardInput.Flush();
+        while (true)
+        {
+            var result = Next();
+            if (id is null || (string?)result["requestId"] == id) return result;
+        }
+    }
+
+    public JsonObject State() => Send("state")["value"]!.AsObject();
+
+    public JsonObject WaitEvent(Func<JsonObject, bool> match, int seconds = 10)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(20))
+            if (Events.FirstOrDefault(match) is { } found) return found;
+        throw new TimeoutException("The engine sent no such event.");
+    }
+
+    /// <summary>The loudest speaker sample written after the given byte; SDL's disk driver writes raw float32.</summary>
+    public float SpeakerPeak(long from = 0)
+    {
+        var bytes = File.ReadAllBytes(Speaker).AsSpan((int)from);
+        return MemoryMarshal.Cast<byte, float>(bytes[..(bytes.Length / 4 * 4)]).ToArray().Select(Math.Abs).DefaultIfEmpty().Max();
+    }
+
+    public long SpeakerLength => File.Exists(Speaker) ? new FileInfo(Speaker).Length : 0;
+
+    /// <summary>A microphone file for the disk driver: raw float32 mono at 44.1 kHz.</summary>
+    static string Microphone(string folder, float[] samples)
+    {
+        var path = Path.Combine(folder, "microphone.raw");
+        File.WriteAllBytes(path, MemoryMarshal.AsBytes(samples.AsSpan()).ToArray());
+        return path;
+    }
+
+    public static float[] Tone(double seconds, float amplitude = 0.5f, int rate = 44100) =>
+        Enumerable.Range(0, (int)(seconds * rate)).Select(i => amplitude * MathF.Sin(2 * MathF.PI * 440 * i / rate)).ToArray();
+
+    public int Close()
+    {
+        _process.StandardInput.Close();
+        if (!_process.WaitForExit(20_000)) _process.Kill();
+        return _process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) Close();
+        Directory.Delete(Folder, true);
+    }
+}
