@@ -31,7 +31,7 @@ sealed class Engine : IDisposable
         _process = Process.Start(start)!;
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginErrorReadLine();
-        _ = Task.Run(() =>
+        Task.Factory.StartNew(() =>
         {
             while (_process.StandardOutput.ReadLine() is { } line)
             {
@@ -40,7 +40,7 @@ sealed class Engine : IDisposable
                 else Events.Enqueue(message);
             }
             _results.CompleteAdding();
-        });
+        }, TaskCreationOptions.LongRunning);
         Ready = Next();
     }
 
@@ -90,6 +90,25 @@ sealed class Engine : IDisposable
         var path = Path.Combine(folder, "microphone.raw");
         File.WriteAllBytes(path, MemoryMarshal.AsBytes(samples.AsSpan()).ToArray());
         return path;
+    }
+
+    /// <summary>Holds the front end's push-to-talk on a thread of its own: `ptt` true repeated while the button is down.</summary>
+    public Task Talk(int milliseconds = 1500) => Task.Factory.StartNew(() =>
+    {
+        Thread.Sleep(100);
+        for (var end = DateTime.UtcNow.AddMilliseconds(milliseconds); DateTime.UtcNow < end; Thread.Sleep(100))
+            Send("ptt", new { Enabled = true });
+        Thread.Sleep(450);
+    }, TaskCreationOptions.LongRunning);
+
+    /// <summary>Whether the engine transmits while push-to-talk is held.</summary>
+    public bool Transmits()
+    {
+        var talking = Talk(800);
+        Thread.Sleep(500);
+        var transmitting = (bool)State()["transmitting"]!;
+        talking.Wait();
+        return transmitting;
     }
 
     public static float[] Tone(double seconds, float amplitude = 0.5f, int rate = 44100) =>
