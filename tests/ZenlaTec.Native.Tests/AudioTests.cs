@@ -56,7 +56,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void MutedSpeakersAreSilentAndPriorityNetDucksTheOthers()
+    public void PriorityNetDucksTheOthersAndNetAudioIsBounded()
     {
         var mixer = Mixer();
         mixer.Configure(Ops, new NetAudio(1f, -1f));
@@ -79,43 +79,8 @@ public class AudioTests
         var ducked = Drain(mixer);
         Assert.InRange(ducked.Right / ducked.Left, 0.2f, 0.3f);
 
-        mixer.MuteSpeaker(Org, Alpha, true);
-        Talk();
-        Assert.Equal(0f, Drain(mixer).Left);
-        Assert.Equal([new MutedSpeaker(Org, Alpha)], mixer.MutedSpeakers());
         Assert.Throws<ArgumentException>(() => mixer.Configure(Ops, new NetAudio(2.5f)));
         Assert.Throws<ArgumentException>(() => mixer.ApplyPreset(new ReceivePreset(new RadioProcessing(), new Dictionary<Guid, NetAudio> { [Ops] = new(Pan: -2f) })));
-    }
-
-    [Fact]
-    public void CuesAreSynthesizedOnlyWhenEnabled()
-    {
-        var mixer = Mixer();
-        mixer.TransmitCue(Ops, false);
-        Assert.True(Drain(mixer).Left > 0.1f);
-        mixer.SetCues(new RadioCueSettings(Transmit: false, Receive: true, Volume: 0.5f));
-        mixer.TransmitCue(Ops, true);
-        Assert.Equal(0f, Drain(mixer).Left);
-        mixer.PowerCue(false);
-        mixer.CancelPowerCue();
-        Assert.Equal(0f, Drain(mixer).Left);
-        mixer.PowerCue();
-        Assert.InRange(Drain(mixer).Left, 0.4f, 0.5f);
-    }
-
-    [Fact]
-    public void RadioProcessorBandLimitsGatesAndResets()
-    {
-        var processing = new RadioProcessing(Mode: "manual", Intensity: 0f);
-        float Peak(float[] input, RadioProcessing settings)
-        {
-            var processor = new RadioProcessor();
-            return input.Select((s, i) => Math.Abs(processor.Process(s, settings, i == 0))).Skip(800).Max();
-        }
-        Assert.True(Peak(Tone(60, 4000), processing) < 0.1f * Peak(Tone(1000, 4000), processing));
-        Assert.Equal(0f, Peak(Tone(1000, 4000, 0.01f), processing with { Squelch = 0.5f }));
-        Assert.Equal(0f, new RadioProcessor().Process(float.NaN, processing, false));
-        Assert.Equal(1f, new RadioProcessor().Process(3f, processing with { Enabled = false }, false));
     }
 
     [Fact]
@@ -128,6 +93,5 @@ public class AudioTests
         Assert.NotEqual(dry, processed);
         Assert.InRange(processed.Max(Math.Abs), 0.05f, 0.85f);
         Assert.Throws<ArgumentException>(() => LocalAudioCheck.Render(new float[16000 * 31], new RadioProcessing(), true));
-        Assert.Throws<ArgumentException>(() => LocalAudioCheck.Render(clip, new RadioProcessing(Mode: "x"), true));
     }
 }

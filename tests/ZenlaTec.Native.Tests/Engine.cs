@@ -12,7 +12,7 @@ sealed class Engine : IDisposable
 {
     public static readonly string Program = Path.Combine(AppContext.BaseDirectory, "ZenlaTec.Native");
     readonly Process _process;
-    readonly BlockingCollection<JsonObject> _results = new();
+    readonly ConcurrentDictionary<string, TaskCompletionSource<JsonObject>> _pending = new();
     public readonly ConcurrentQueue<JsonObject> Events = new();
     public readonly string Folder = Directory.CreateTempSubdirectory("sr7-").FullName;
     public string Speaker => Path.Combine(Folder, "speaker.raw");
@@ -24,53 +24,43 @@ sealed class Engine : IDisposable
         start.Environment.Remove("DISPLAY");
         start.Environment.Remove("WAYLAND_DISPLAY");
         start.Environment["SDL_AUDIO_DRIVER"] = "disk";
-        start.Environment["SDL_AUDIO_DISK_INPUT_FILE"] = Microphone(Folder, microphone ?? new float[44100 * 20]);
+        start.Environment["SDL_AUDIO_DISK_INPUT_FILE"] = Path.Combine(Folder, "microphone.raw");
         start.Environment["SDL_AUDIO_DISK_OUTPUT_FILE"] = Speaker;
         start.Environment["XDG_RUNTIME_DIR"] = runtime ?? Directory.CreateDirectory(Path.Combine(Folder, "xdg"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute).FullName;
         foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
+        // The disk driver's microphone: raw float32 mono at 44.1 kHz.
+        File.WriteAllBytes(start.Environment["SDL_AUDIO_DISK_INPUT_FILE"]!, MemoryMarshal.AsBytes((microphone ?? new float[44100 * 20]).AsSpan()).ToArray());
+        var ready = _pending["ready"] = new();
         _process = Process.Start(start)!;
-        _process.ErrorDataReceived += (_, _) => { };
         _process.BeginErrorReadLine();
         Task.Factory.StartNew(() =>
         {
             while (_process.StandardOutput.ReadLine() is { } line)
             {
                 var message = JsonNode.Parse(line)!.AsObject();
-                if ((string?)message["type"] is "result" or "ready") _results.Add(message);
+                if (_pending.TryRemove((string?)message["requestId"] ?? (string)message["type"]!, out var waiting)) waiting.SetResult(message);
                 else Events.Enqueue(message);
             }
-            _results.CompleteAdding();
         }, TaskCreationOptions.LongRunning);
-        Ready = Next();
+        Ready = ready.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
     }
 
-    JsonObject Next() => _results.TryTake(out var result, TimeSpan.FromSeconds(30)) ? result : throw new TimeoutException("The engine did not answer.");
-
-    /// <summary>Sends one command line and returns its result.</summary>
-    public JsonObject Send(string kind, object? fields = null)
+    /// <summary>Sends one command (or, with a null kind, the raw line) and returns its result.</summary>
+    public JsonObject Send(string? kind, object? fields = null)
     {
-        var command = fields is null ? new JsonObject() : JsonSerializer.SerializeToNode(fields, VoiceProtocol.Json)!.AsObject();
-        var id = Guid.NewGuid().ToString();
+        var command = kind is null ? new JsonObject() : JsonSerializer.SerializeToNode(fields ?? new(), VoiceProtocol.Json)!.AsObject();
+        var id = kind is null ? Guid.Empty.ToString() : Guid.NewGuid().ToString();
         (command["kind"], command["requestId"]) = (kind, id);
-        return Line(command.ToJsonString(), id);
-    }
-
-    public JsonObject Line(string line, string? id = null)
-    {
-        _process.StandardInput.WriteLine(line);
-        _process.StandardInput.Flush();
-        while (true)
-        {
-            var result = Next();
-            if (id is null || (string?)result["requestId"] == id) return result;
-        }
+        var result = _pending[id] = new();
+        lock (_pending) _process.StandardInput.WriteLine(kind is null ? fields : command.ToJsonString());
+        return result.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
     }
 
     public JsonObject State() => Send("state")["value"]!.AsObject();
 
-    public JsonObject WaitEvent(Func<JsonObject, bool> match, int seconds = 10)
+    public JsonObject WaitEvent(Func<JsonObject, bool> match)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(20))
+        for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end; Thread.Sleep(20))
             if (Events.FirstOrDefault(match) is { } found) return found;
         throw new TimeoutException("The engine sent no such event.");
     }
@@ -84,14 +74,6 @@ sealed class Engine : IDisposable
 
     public long SpeakerLength => File.Exists(Speaker) ? new FileInfo(Speaker).Length : 0;
 
-    /// <summary>A microphone file for the disk driver: raw float32 mono at 44.1 kHz.</summary>
-    static string Microphone(string folder, float[] samples)
-    {
-        var path = Path.Combine(folder, "microphone.raw");
-        File.WriteAllBytes(path, MemoryMarshal.AsBytes(samples.AsSpan()).ToArray());
-        return path;
-    }
-
     /// <summary>Holds the front end's push-to-talk on a thread of its own: `ptt` true repeated while the button is down.</summary>
     public Task Talk(int milliseconds = 1500) => Task.Factory.StartNew(() =>
     {
@@ -101,7 +83,6 @@ sealed class Engine : IDisposable
         Thread.Sleep(450);
     }, TaskCreationOptions.LongRunning);
 
-    /// <summary>Whether the engine transmits while push-to-talk is held.</summary>
     public bool Transmits()
     {
         var talking = Talk(800);
@@ -111,8 +92,7 @@ sealed class Engine : IDisposable
         return transmitting;
     }
 
-    public static float[] Tone(double seconds, float amplitude = 0.5f, int rate = 44100) =>
-        Enumerable.Range(0, (int)(seconds * rate)).Select(i => amplitude * MathF.Sin(2 * MathF.PI * 440 * i / rate)).ToArray();
+    public static float[] Tone(double seconds) => Enumerable.Range(0, (int)(seconds * 44100)).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 44100)).ToArray();
 
     public int Close()
     {

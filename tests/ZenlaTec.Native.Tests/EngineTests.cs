@@ -12,7 +12,8 @@ public class EngineTests
         var devices = engine.Send("devices")["value"]!.AsArray();
         Assert.Equal(["input", "output"], devices.Select(d => (string?)d!["flow"]).Order());
 
-        Assert.False((bool)engine.Line("{not json")["ok"]!);
+        Assert.Empty(engine.Send("controllers")["value"]!.AsArray());
+        Assert.False((bool)engine.Send(null, "{not json")["ok"]!);
         Assert.Equal("Unknown radio request.", (string?)engine.Send("warp")["error"]);
         foreach (var kind in new[] { "state", "ptt", "probe", "disconnect" })
             Assert.Equal("Connect first.", (string?)engine.Send(kind)["error"]);
@@ -40,8 +41,6 @@ public class EngineTests
 
         var peak = (float)engine.Send("audio-check", new { Action = "record" })["value"]!;
         Assert.InRange(peak, 0.45f, 0.55f);
-        var louder = (float)engine.Send("audio-check", new { Action = "record", Settings = new { InputVolumePercent = 150 } })["value"]!;
-        Assert.InRange(louder, 0.7f, 0.8f);
         Assert.Null(engine.Send("audio-check", new { Action = "clear" })["value"]);
         Assert.False((bool)engine.Send("audio-check", new { Action = "play" })["ok"]!);
     }

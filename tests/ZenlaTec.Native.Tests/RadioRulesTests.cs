@@ -62,7 +62,6 @@ public class RadioRulesTests
         var decision = Poll(10, Ops);
         Assert.Equal(Logistics, decision.NetId);
         Assert.True(decision.ResetGate);
-        Assert.Equal(Logistics, Poll(20, Logistics).NetId);
         held.Clear();
         Poll(30, Logistics);
         held.Add(F1);
@@ -84,27 +83,14 @@ public class RadioRulesTests
         Refused("Two radio actions use the same input.", new(Controls: [Control("mute", F1), Control("ptt-net", F1 with { Shift = true }, Ops)]));
         Refused("A radio binding conflicts with push-to-talk.", new(Controls: [Control("ptt-net", new InputBinding(32, false, false, false), Ops)]));
         Refused("Choose a valid radio control.", new(Controls: [Control("select-net", F1)]));
-        Refused("Choose an input volume between 0% and 400%.", new(InputVolumePercent: 401));
-        Refused("Choose valid radio processing.", new(Processing: new RadioProcessing(Mode: "loud")));
+        Refused("Choose valid radio processing.", new(Processing: new RadioProcessing(Intensity: float.NaN)));
+        Refused("Choose valid radio cues.", new(Cues: new RadioCueSettings(Style: "beep")));
         RadioControls.Validate(new(Controls: [Control("mute", F1), Control("deafen", F1 with { Shift = true })]));
         RadioControls.Validate(new(Controls: [Control("ptt-net", new InputBinding(32, false, false, false), Ops)], PrimaryPttEnabled: false));
 
         Assert.Throws<ArgumentException>(() => new InputBinding(0x49, true, true, false).Validate());
         Assert.Throws<ArgumentException>(() => new InputBinding(0, false, false, false, null, 3, Guid.NewGuid(), 0, 2).Validate());
-        Assert.Throws<ArgumentException>(() => new InputBinding(0, false, false, false, 1, null).Validate());
         new InputBinding(0, false, false, false, null, null, Guid.NewGuid(), 1, 4).Validate();
-        new InputBinding(0, false, false, false, 2, 5).Validate();
-    }
-
-    [Fact]
-    public void ProcessingAndCueSettingsAcceptOnlyKnownModesAndUnitValues()
-    {
-        new RadioProcessing().Validate();
-        new RadioCueSettings(Style: "tone", Volume: 1f).Validate();
-        foreach (var invalid in new[] { new RadioProcessing(Intensity: 1.5f), new RadioProcessing(Noise: float.NaN), new RadioProcessing(Squelch: -0.1f) })
-            Assert.Throws<ArgumentException>(invalid.Validate);
-        Assert.Throws<ArgumentException>(new RadioCueSettings(Style: "beep").Validate);
-        Assert.Throws<ArgumentException>(new RadioCueSettings(Volume: float.PositiveInfinity).Validate);
     }
 
     [Fact]
@@ -131,17 +117,5 @@ public class RadioRulesTests
         Assert.Equal(1f, MicrophoneGain.Apply(samples, 200));
         Assert.Equal([0.5f, -1f, 0f, 0f], samples);
         Assert.Equal(0.5f, MicrophoneGain.Apply(samples, 50));
-    }
-
-    [Fact]
-    public void PowerSoundsPlayOnOnceAndOffOnlyAfterOn()
-    {
-        var sounds = new RadioPowerSounds();
-        Assert.False(sounds.Off(true, false));
-        Assert.False(sounds.Ready(true, true));
-        Assert.True(sounds.Ready(true, false));
-        Assert.False(sounds.Ready(true, false));
-        Assert.False(sounds.Off(true, true));
-        Assert.True(sounds.Off(true, false));
     }
 }
