@@ -121,11 +121,12 @@ public sealed class RadioMixer
             {
                 var audio = _nets.GetValueOrDefault(net) ?? new();
                 var volume = audio.Volume * (priority is null || priority == net ? 1f : 0.25f);
+                var (left, right) = Pan(audio.Pan);
                 for (var i = 0; i < frames && voice.Samples.Count > 0; i++)
                 {
                     var sample = voice.Samples.Dequeue() * volume;
-                    buffer[offset + i * 2] += sample * Math.Min(1f, 1f - audio.Pan);
-                    buffer[offset + i * 2 + 1] += sample * Math.Min(1f, 1f + audio.Pan);
+                    buffer[offset + i * 2] += sample * left;
+                    buffer[offset + i * 2 + 1] += sample * right;
                 }
             }
             for (var i = 0; i < frames * 2 && _cues.Count > 0; i++) buffer[offset + i] += _cues.Dequeue();
@@ -156,11 +157,11 @@ public sealed class RadioMixer
         lock (_sync)
         {
             if (!_cueSettings.Transmit) return;
-            var pan = (_nets.GetValueOrDefault(net) ?? new()).Pan;
+            var (left, right) = Pan((_nets.GetValueOrDefault(net) ?? new()).Pan);
             foreach (var sample in Cue(_cueSettings, end))
             {
-                _cues.Enqueue(sample * Math.Min(1f, 1f - pan));
-                _cues.Enqueue(sample * Math.Min(1f, 1f + pan));
+                _cues.Enqueue(sample * left);
+                _cues.Enqueue(sample * right);
             }
         }
     }
@@ -207,6 +208,8 @@ public sealed class RadioMixer
         }
         return cue;
     }
+
+    static (float Left, float Right) Pan(float pan) => (Math.Min(1f, 1f - pan), Math.Min(1f, 1f + pan));
 
     static float Fade(int index, int length) => Math.Min(1f, Math.Min(index, length - index) / 80f);
 }

@@ -170,7 +170,7 @@ sealed class VoiceService(Identity[] tickets, JsonSerializerOptions json)
     {
         var net = new Guid(up.AsSpan(1, 16));
         var now = Environment.TickCount64;
-        Session[] listeners = [];
+        (WebSocket Socket, SemaphoreSlim Gate)[] listeners = [];
         bool busy;
         byte[] down;
         lock (_sync)
@@ -180,7 +180,8 @@ sealed class VoiceService(Identity[] tickets, JsonSerializerOptions json)
             if (!busy)
             {
                 _talkers[net] = (sender, now);
-                listeners = _sessions.Where(s => s != sender && s.Media is not null && s.Holds(net) && s.KeyOn(net) == sender.KeyOn(net)).ToArray();
+                listeners = _sessions.Where(s => s != sender && s.Media is not null && s.Holds(net) && s.KeyOn(net) == sender.KeyOn(net))
+                    .Select(s => (s.Media!, s.MediaSend)).ToArray();
             }
             down = new byte[up.Length + 32];
             down[0] = 1;
@@ -189,9 +190,9 @@ sealed class VoiceService(Identity[] tickets, JsonSerializerOptions json)
             up.AsSpan(1).CopyTo(down.AsSpan(33));
         }
         if (busy) await SendStateAsync(sender, net);
-        foreach (var listener in listeners)
-            try { await SendAsync(listener.Media!, listener.MediaSend, down); }
-            catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or NullReferenceException) { }
+        foreach (var (socket, gate) in listeners)
+            try { await SendAsync(socket, gate, down); }
+            catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException) { }
     }
 
     async Task BroadcastAsync()
