@@ -135,7 +135,7 @@ public sealed class AudioSession : IAsyncDisposable {
             if(!_healthy || _output is null)continue;
             if(_output.QueuedBytes>50*256){_output.Clear();}
             while(_output.QueuedBytes<20*256){var n=_mixer.Read(_playbackPcm,0,_playbackPcm.Length);if(n==0)break;_output.Write(_playbackPcm.AsSpan(0,n));}
-            if(_capture is null)continue;
+            if(_capture is null){if(!CaptureWanted())continue;string? input;lock(_stateSync)input=_settings.InputDevice;_capture=new LinuxAudioStream(input,true);_lastCapture=Environment.TickCount64;}
             if(_capture.AvailableBytes>50*256){_capture.Clear();_pcmCount=0;_encoder.Reset();DeviceFault();continue;}
             while(_capture.AvailableBytes>=(_pcm.Length-_pcmCount)*4){
                 var read=_capture.Read(_pcm.AsSpan(_pcmCount));if(read==0)break;_lastCapture=Environment.TickCount64;_pcmCount+=read;

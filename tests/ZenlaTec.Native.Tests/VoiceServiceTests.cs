@@ -142,6 +142,12 @@ public class VoiceServiceTests(VoiceServer server)
             a.Send("mute", new { Enabled = true });
             Assert.False((bool)a.State()["transmitting"]!);
             talking.Wait();
+
+            var speaker = a.Send("devices")["value"]!.AsArray().First(d => (string?)d!["flow"] == "output")!["id"];
+            a.Send("configure", new { Settings = new { OutputDevice = (string?)speaker } });
+            a.Send("mute", new { Enabled = false });
+            Thread.Sleep(2500);
+            Assert.True(a.Transmits(), "devices reopened while muted capture once unmuted");
         }
     }
 
