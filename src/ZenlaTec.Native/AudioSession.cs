@@ -28,13 +28,8 @@ public sealed class AudioSession : IAsyncDisposable {
     readonly Task _receive,_send,_input,_health;
     public AudioSession(VoiceClient client,AudioSettings settings){
         _client=client;
-        // Input: compute defaults without mutating the caller's settings object
-        {
-            var s=settings with{};
-            s=s with{Binding=settings.Binding??new InputBinding(32,true,true,false)};
-            s=s with{Processing=settings.Processing??new RadioProcessing(true,"auto")};
-            _settings=s;
-        }
+        // Compute defaults without mutating the caller's settings object
+        _settings=settings with{Binding=settings.Binding??new InputBinding(32,true,true,false),Processing=settings.Processing??new RadioProcessing(true,"auto")};
         RadioControls.Validate(_settings);_shortcutSetupTask=LinuxKeyboard.ConfigureAsync(_settings,_stop.Token);
         _mixer.SetProcessing(_settings.Processing);
         _settings=_settings with{Cues=_settings.Cues??new RadioCueSettings(true,true,"relay")};_mixer.SetCues(_settings.Cues);_mixer.SetNets(client.State.Nets);
@@ -81,12 +76,9 @@ public sealed class AudioSession : IAsyncDisposable {
     public Task RenewAsync(string ticket,CancellationToken ct,MediaBundle? media=null)=>_client.RenewAsync(ticket,ct,media);
     public async Task SelectParticipantAsync(Guid? netId,string ticket,MediaBundle media,CancellationToken ct){PauseForScopeChange();try{await _client.SelectParticipantAsync(netId,ticket,media,ct);if(netId is Guid id)Select(id);}finally{InputCapture(false);}}
     public async Task ConfigureAsync(AudioSettings settings){
-        {var s=settings with{};
-         s=s with{Binding=settings.Binding??new InputBinding(32,true,true,false)};
-         s=s with{Processing=settings.Processing??new RadioProcessing(true,"auto")};
-         settings=s;}
+        settings=settings with{Binding=settings.Binding??new InputBinding(32,true,true,false),Processing=settings.Processing??new RadioProcessing(true,"auto")};
         settings.Binding.Validate();settings.Processing.Validate();
-        {var s=settings with{};s=s with{Cues=settings.Cues??new RadioCueSettings(true,true,"relay")};settings=s;}
+        settings=settings with{Cues=settings.Cues??new RadioCueSettings(true,true,"relay")};
         settings.Cues.Validate();
         RadioControls.Validate(settings);_shortcutSetupTask=LinuxKeyboard.ConfigureAsync(settings,_stop.Token);
         bool devices;lock(_stateSync){devices=_settings.InputDevice!=settings.InputDevice || _settings.OutputDevice!=settings.OutputDevice;

@@ -21,7 +21,7 @@ public sealed class ControlRouter {
     }
     _lastPoll = now;
 
-    bool muted = false, deafened = false, nextHeld = false, changedNet = false;
+    bool muted = false, deafened = false, changedNet = false;
     var eligible = nets.Where(n => n.CanTransmit && n.Scope != "emergency")
                      .Select(n => n.Id).ToArray();
     var activeNets = new List<Guid>();
