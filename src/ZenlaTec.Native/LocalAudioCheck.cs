@@ -38,16 +38,16 @@ public sealed class LocalAudioCheck : IDisposable
             else await Task.Delay(10, stop);
         }
         if (count < 4000) throw new InvalidOperationException();
-        var gain = ZenlaTec.Audio.MicrophoneGain.Apply(samples.AsSpan(0, count), settings.InputVolumePercent);
+        var peak = MicrophoneGain.Apply(samples.AsSpan(0, count), settings.InputVolumePercent);
         lock (_sync){ _clip = samples[..count]; _microphoneClip = true; }
-        return gain;
+        return peak;
     }
 
     public static float[] BuiltInSample()
     {
         using var stream = typeof(LocalAudioCheck).Assembly.GetManifestResourceStream("ZenlaTec.Native.Assets.arcoffate.pcm")
             ?? throw new InvalidDataException();
-        if (stream.Length <= 0 || stream.Length % sizeof(short) != 0 || stream.Length > 30 * 16000 * sizeof(short)) throw new InvalidDataException();
+        if (stream.Length <= 0 || stream.Length % sizeof(short) != 0 || stream.Length > MaxClipSeconds * 16000 * sizeof(short)) throw new InvalidDataException();
         var bytes = new byte[(int)stream.Length];
         stream.ReadExactly(bytes);
         var samples = new float[bytes.Length / sizeof(short)];

@@ -43,15 +43,15 @@ public static partial class Program
 
     public static void Main(string[] args)
     {
-        var sdl2 = args.SequenceEqual(["--stdio"]);
+        var stdio = args.SequenceEqual(["--stdio"]);
         try
         {
-            if (sdl2) Sdl.Bootstrap();
+            if (stdio) Sdl.Bootstrap();
             MainAsync(args).GetAwaiter().GetResult();
         }
         finally
         {
-            if (sdl2) Sdl.Shutdown();
+            if (stdio) Sdl.Shutdown();
         }
     }
 
