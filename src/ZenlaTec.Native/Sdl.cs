@@ -5,7 +5,7 @@ namespace ZenlaTec.Native;
 
 internal static partial class Sdl
 {
-    internal const string Library = "SR7.SDL3";
+    internal const string Library = "SDL3";
     private static readonly object Sync = new();
     private static uint _initialized;
     private static int _mainThread;
